@@ -27,6 +27,7 @@ using McMaster.Extensions.CommandLineUtils.Validation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SemanticVersioning;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 
 namespace AX.ST.Compiler.CLI
 {
@@ -116,7 +117,7 @@ namespace AX.ST.Compiler.CLI
 
 			app.LogLevelOption = app.Option<LogLevel>("-l|--log",
 					$"Controls the output verbosity of the compiler. Defaults to {DefaultAppLogLevel}.", CommandOptionType.SingleValue)
-				.Accepts(p => p.Enum(ignoreCase: true));
+				.Accepts(p => p.Enum<LogLevel>(ignoreCase: true));
 
 			app.WarnOutputNotAssignedOption = app.Option("-fwarn-output-not-assigned",
 				"warn when outputs or return value is not assigned.",
@@ -128,7 +129,7 @@ namespace AX.ST.Compiler.CLI
 
 			app.SymbolInfoFormatOption = app.Option<SymbolInfoFormat>("--sym-format",
 					$"Controls the output format of the symbol information. Defaults to {SymbolInfoFormat.Json}.", CommandOptionType.SingleValue)
-				.Accepts(p => p.Enum(ignoreCase: true));
+				.Accepts(p => p.Enum<SymbolInfoFormat>(ignoreCase: true));
 
 			PluginContext = CreatePluginContext(app, checkIsPublicBuild);
 			(string defaultTarget, CommandOption<string> targetOption) = PopulateAppWithTargetOpt(app, PluginContext);
@@ -243,8 +244,8 @@ namespace AX.ST.Compiler.CLI
 			}
 
 			// prepare directories
-			var outputDirectory = PrepareDirectory(OutputOption, DefaultOutputDirectory);
-			var intermediateObjectDirectory = PrepareDirectory(ObjDirOption, ObjectOutputDirectory);
+			var outputDirectory = GetDirectory(OutputOption, DefaultOutputDirectory);
+			var intermediateObjectDirectory = GetDirectory(ObjDirOption, ObjectOutputDirectory);
 			var outputProvider = GetOutputProvider(InputOption.ParsedValue, outputDirectory, intermediateObjectDirectory, appLogger);
 			var output = outputProvider?.GetOutput();
 			if (output == null)
@@ -252,6 +253,9 @@ namespace AX.ST.Compiler.CLI
 				appLogger.LogError($"failed to prepare output");
 				return int.MaxValue;
 			}
+
+			PrepareDirectory(outputDirectory);
+			PrepareDirectory(intermediateObjectDirectory);
 
 			// prepare backend
 			// use a background task for the backend since it might run asynchronously
@@ -315,7 +319,7 @@ namespace AX.ST.Compiler.CLI
 		}
 
 		[NotNull]
-		private static string PrepareDirectory([NotNull] CommandOption dirOption, string defaultDirectory)
+		private static string GetDirectory([NotNull] CommandOption dirOption, string defaultDirectory)
 		{
 			string directory;
 			if (dirOption.HasValue() && !string.IsNullOrEmpty(dirOption.Value()))
@@ -336,6 +340,11 @@ namespace AX.ST.Compiler.CLI
 				directory = Path.Combine(Environment.CurrentDirectory, defaultDirectory);
 			}
 
+			return directory;
+		}
+
+		private static void PrepareDirectory([NotNull] string directory)
+		{
 			if (Directory.Exists(directory))
 			{
 				var di = new DirectoryInfo(directory);
@@ -352,7 +361,6 @@ namespace AX.ST.Compiler.CLI
 			{
 				Directory.CreateDirectory(directory);
 			}
-			return directory;
 		}
 
 		[ExcludeFromCodeCoverage]

@@ -17,7 +17,7 @@ namespace AX.ST.Compiler.CLI
             return builder;
         }
 
-        private class ExistingDirectoryOrFileExtensionValidator : IOptionValidator, IArgumentValidator
+        private class ExistingDirectoryOrFileExtensionValidator : IValidator
         {
             public ExistingDirectoryOrFileExtensionValidator(string extension)
             {
@@ -54,7 +54,7 @@ namespace AX.ST.Compiler.CLI
             return builder;
         }
 
-        private class SupportedFeatureFlag : IOptionValidator, IArgumentValidator
+        private class SupportedFeatureFlag : IValidator
         {
             private readonly bool isPublicBuild;
 

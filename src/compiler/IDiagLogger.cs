@@ -1,0 +1,9 @@
+using AX.Text.Diagnostics;
+
+namespace AX.ST.Compiler
+{
+	public interface IDiagLogger
+	{
+		void Log(Diagnostic diagnostic);
+	}
+}
