@@ -21,12 +21,14 @@ namespace AX.ST.Compiler
 
 		private readonly SourceText source;
 		private readonly List<Match> tokens;
+		private readonly List<string> upperCaseTokens;
 		private int pos;
 
 		private Parser(SourceText source)
 		{
 			this.source = source;
 			tokens = TokenPattern.Matches(source.Text).Where(m => m.Groups["token"].Success).ToList();
+			upperCaseTokens = tokens.Select(t => t.Value.ToUpperInvariant()).ToList();
 		}
 
 		private List<Pou> Pous { get; } = new List<Pou>();
@@ -58,6 +60,7 @@ namespace AX.ST.Compiler
 		private void ParsePou(Match keyword)
 		{
 			var kind = keyword.Value.ToUpperInvariant();
+			var end = "END_" + kind;
 			var name = IsIdentifier(Peek()) ? tokens[pos++].Value : null;
 			string returnType = null;
 			if (name == null)
@@ -86,7 +89,7 @@ namespace AX.ST.Compiler
 
 			var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			var assigned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			for (; pos < tokens.Count && Peek() != "END_" + kind && !PouKinds.Contains(Peek()); pos++)
+			for (; pos < tokens.Count && Peek() != end && !PouKinds.Contains(Peek()); pos++)
 			{
 				if (IsIdentifier(Peek()))
 				{
@@ -98,9 +101,9 @@ namespace AX.ST.Compiler
 				}
 			}
 
-			if (!Accept("END_" + kind))
+			if (!Accept(end))
 			{
-				Error(keyword, $"{kind} {name} has no END_{kind}");
+				Error(keyword, $"{kind} {name} has no {end}");
 			}
 
 			Pous.Add(new Pou(kind, name, returnType, variables)
@@ -188,7 +191,7 @@ namespace AX.ST.Compiler
 			return true;
 		}
 
-		private string Peek() => pos < tokens.Count ? tokens[pos].Value.ToUpperInvariant() : string.Empty;
+		private string Peek() => pos < tokens.Count ? upperCaseTokens[pos] : string.Empty;
 
 		private static bool IsIdentifier(string token) =>
 			token.Length > 0 && (char.IsLetter(token[0]) || token[0] == '_') && !token.Contains('#');

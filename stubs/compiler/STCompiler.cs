@@ -45,7 +45,7 @@ namespace AX.ST.Compiler
 				settings.Output.Write(SymbolInfo.EntryName, JsonSerializer.Serialize(new SymbolInfo(project.Name, project.Version.ToString(), kind, pous)));
 			}
 
-			var lines = settings.Sources.Sum(s => s.GetLinePosition(s.Text.TrimEnd().Length).Line + 1);
+			var lines = settings.Sources.Sum(s => s.GetLinePosition(s.Text.AsSpan().TrimEnd().Length).Line + 1);
 			var warnings = diagnostics.Count(d => d.Severity == DiagnosticSeverity.Warning);
 			return new CompileContextOutput(errors,
 				new CompileStatistics(settings.Sources.Count, lines, pous.Count, errors, warnings, cores, stopwatch.ElapsedMilliseconds));
