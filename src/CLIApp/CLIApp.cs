@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
@@ -246,7 +247,7 @@ namespace AX.ST.Compiler.CLI
 			// prepare directories
 			var outputDirectory = GetDirectory(OutputOption, DefaultOutputDirectory);
 			var intermediateObjectDirectory = GetDirectory(ObjDirOption, ObjectOutputDirectory);
-			var outputProvider = GetOutputProvider(InputOption.ParsedValue, outputDirectory, intermediateObjectDirectory, appLogger);
+			var outputProvider = GetOutputProvider(InputOption.ParsedValues, outputDirectory, intermediateObjectDirectory, appLogger);
 			var output = outputProvider?.GetOutput();
 			if (output == null)
 			{
@@ -529,12 +530,12 @@ namespace AX.ST.Compiler.CLI
 		private static IInputProvider CreateFolderInputProvider(string inputFolder, ILogger appLogger) => new FolderInputProvider(inputFolder, appLogger);
 
 		private static IOutputProvider GetOutputProvider(
-			[NotNull] string inputArg,
+			[NotNull] IEnumerable<string> inputArgs,
 			[NotNull] string outputDirectory,
 			[NotNull] string intermediateObjectDirectory,
 			[NotNull] ILogger appLogger)
 		{
-			if (PathUtils.AreDirectoriesEqual(inputArg, outputDirectory))
+			if (inputArgs.Any(inputArg => PathUtils.AreDirectoriesEqual(inputArg, outputDirectory) || PathUtils.AreDirectoriesEqual(inputArg, intermediateObjectDirectory)))
 			{
 				appLogger.LogError("Input and Output folder must not be identical.");
 				return null;

@@ -178,10 +178,15 @@ namespace AX.ST.Compiler.CLI.Tests
 		public void RefusesAnOutputFolderEqualToTheInput()
 		{
 			var src = Source("src", "main.st", Program);
+			var more = Source("more", "more.st", Program);
+			var obj = Source("obj", "obj.st", Program);
 
 			Assert.Equal(int.MaxValue, Stc("-i", src + "/", "-o", src, "-t", "plc"));
+			Assert.Equal(int.MaxValue, Stc("-i", more, "-i", src, "-o", src, "-t", "plc"));
+			Assert.Equal(int.MaxValue, Compile(obj));
 			Assert.Contains("Input and Output folder must not be identical.", output.ToString());
 			Assert.True(File.Exists(Path.Combine(src, "main.st")));
+			Assert.True(File.Exists(Path.Combine(obj, "obj.st")));
 		}
 
 		private string Source(string folder, string file, string text)
