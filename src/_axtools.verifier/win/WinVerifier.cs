@@ -34,7 +34,7 @@ namespace AX.Verifier.Win
 			try
 			{
 				var key = X509Certificate.CreateFromSignedFile(file).GetPublicKey();
-				return IsSignatureValid(file) && string.Join(" ", key.Select(b => b.ToString("x2"))) == publicKey;
+				return string.Join(" ", key.Select(b => b.ToString("x2"))) == publicKey && IsSignatureValid(file);
 			}
 			catch (CryptographicException)
 			{
