@@ -1,8 +1,8 @@
 using Microsoft.Extensions.Logging;
 
-using AX.ST.Semantic.SemAnalyzer      ;
-using AX.ST.Compiler.Core          .IoChannel;
-using AX.ST.Compiler.Core          .SemData  ;
+using AX.ST.Semantic.SemAnalyzer;
+using AX.ST.Compiler.Core.IoChannel;
+using AX.ST.Compiler.Core.SemData;
 
 namespace AX.ST.Compiler.CLI;
 /// <summary>Mediates interface for utilities</summary>
@@ -10,9 +10,9 @@ internal sealed class CompilerDriver
 {
    public CompilerDriver() {}
 
-   private ILogger    Logger     { get;  set; }
-   private IDiagLogger DiagLogger { get;  set; }
-   private CompilerSettings Cs   { get;  set; }
+   private ILogger Logger { get; set; }
+   private IDiagLogger DiagLogger { get; set; }
+   private CompilerSettings CompilerSettings { get; set; }
 
    internal CompilerDriver WithAppLogger(ILogger logger)
    {
@@ -26,9 +26,9 @@ internal sealed class CompilerDriver
       return this;
    }
 
-   internal CompilerDriver WithCompilerSettings(CompilerSettings cs)
+   internal CompilerDriver WithCompilerSettings(CompilerSettings compilerSettings)
    {
-      Cs = cs;
+      CompilerSettings = compilerSettings;
       return this;
    }
 
@@ -37,7 +37,6 @@ internal sealed class CompilerDriver
    /// </summary>
    internal CompileContextOutput PerformCompile()
    {
-      var output = STCompiler.Compile(Logger, DiagLogger, Cs);
-      return output;
+      return STCompiler.Compile(Logger, DiagLogger, CompilerSettings);
    }
 }
