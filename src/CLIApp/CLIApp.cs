@@ -184,7 +184,7 @@ namespace AX.ST.Compiler.CLI
 				appLogger.LogInformation(
 					"repository: https://git.example/compiler/st-compiler" + Environment.NewLine);
 				appLogger.LogInformation(
-					"revision: 7807b892acc006715c986445f5c43a3a169791be" + Environment.NewLine);
+					$"revision: {ThisAssembly.GitCommitId}" + Environment.NewLine);
 				return 0;
 			}
 
@@ -226,7 +226,7 @@ namespace AX.ST.Compiler.CLI
 			}
 
 			using var inputProvider = new MultipleInputProvider(InputOption.ParsedValues
-				.Select((string inputArg) => CreateFolderInputProvider(inputArg, appLogger))
+				.Select(inputArg => CreateFolderInputProvider(inputArg, appLogger))
 				.ToArray());
 
 			var sources = inputProvider.GetInputs("*.st");
@@ -237,8 +237,8 @@ namespace AX.ST.Compiler.CLI
 			}
 
 			// determine project to compile to
-			var (success1, project, projectError) = GetProject(CompileToOption);
-			if (!success1)
+			var (projectSuccess, project, projectError) = GetProject(CompileToOption);
+			if (!projectSuccess)
 			{
 				appLogger.LogError(projectError);
 				return int.MaxValue;
@@ -433,10 +433,9 @@ namespace AX.ST.Compiler.CLI
 		private static CompilerFlags GetCompilerFlags([NotNull] CommandOption oneCoreOption,
 			[NotNull] CommandOption warnOutputNotAssigned)
 		{
-			var flags = CompilerFlags.None
+			return CompilerFlags.None
 						| (oneCoreOption.HasValue() ? CompilerFlags.UseOnlyOneCore : 0)
 						| (warnOutputNotAssigned.HasValue() ? CompilerFlags.WarnOutputNotAssigned : 0);
-			return flags;
 		}
 
 		private static (bool success, Project project, string error) GetProject([NotNull] CommandOption<string> compileToOption)
@@ -451,14 +450,14 @@ namespace AX.ST.Compiler.CLI
 						$"{compileToOption.LongName}: must contain exactly two `:`: {compileToOption.ParsedValue}");
 				}
 
-				OutputType? p = values[0].ToLowerInvariant() switch
+				OutputType? outputType = values[0].ToLowerInvariant() switch
 				{
 					"app" => OutputType.Executable,
 					"lib" => OutputType.Library,
 					_ => null
 				};
 
-				if (p == null)
+				if (outputType == null)
 				{
 					return (false, null,
 						$"{compileToOption.LongName}: invalid output type '{values[0]}' in name : {compileToOption.ParsedValue}");
@@ -474,7 +473,7 @@ namespace AX.ST.Compiler.CLI
 
 				if (SemanticVersioning.Version.TryParse(values[2], out var ver))
 				{
-					project = new Project(name, ver, p.Value);
+					project = new Project(name, ver, outputType.Value);
 				}
 				else
 				{
