@@ -10,7 +10,7 @@ namespace AX.ST.Compiler.CLI
     internal static class Program
     {
         private static string Name => "stc";
-        private static string Version => "2.4.4.1912";
+        private static string Version => ThisAssembly.AssemblyFileVersion;
 
         private static ILogger OverrideAppLogger { get; set; }
         private static IDiagLogger OverrideDiagLogger { get; set; }
@@ -29,8 +29,8 @@ namespace AX.ST.Compiler.CLI
             OverrideDiagLogger = diagLogger;
             OverrideConsole = console;
             OverrideCheckIsPublicBuild = fakePublicVersion == true
-                ? () => { return true; }
-                : (Func<bool>) AxVerifier.CheckIsPublicBuild;
+                ? () => true
+                : AxVerifier.CheckIsPublicBuild;
             return Main(args);
         }
 
@@ -46,7 +46,7 @@ namespace AX.ST.Compiler.CLI
                 console.WriteLine(CliConfiguration.PrerollMessage);
             }
 
-            console.WriteLine($"AX Structured Text (ST) compiler V{Program.Version}.");
+            console.WriteLine($"AX Structured Text (ST) compiler V{Version}.");
 
             AxVerifier.RunChecksOnStartup();
 
@@ -65,7 +65,7 @@ namespace AX.ST.Compiler.CLI
             {
                 using var serviceProvider = CreateServiceProvider(LogLevel.Error);
                 using var loggerFactory = serviceProvider.GetService<ILoggerFactory>();
-                var logger = loggerFactory.CreateLogger(Program.Name);
+                var logger = loggerFactory.CreateLogger(Name);
                 logger.LogError(e, e.Message);
                 return int.MaxValue;
             }
