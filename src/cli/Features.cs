@@ -9,7 +9,7 @@ namespace AX.ST.Compiler.CLI
     {
         public static IEnumerable<FeatureFlags> GetAvailable(bool isPublicBuild)
         {
-            // enumarte over all features
+            // enumerate over all features
             IEnumerable<FeatureFlags> allFeatures = Enum.GetValues(typeof(FeatureFlags)).Cast<FeatureFlags>();
 
             if (isPublicBuild)

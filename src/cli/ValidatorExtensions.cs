@@ -50,15 +50,15 @@ namespace AX.ST.Compiler.CLI
         [NotNull]
         public static IValidationBuilder CheckFlagIsSupported([NotNull] this IValidationBuilder builder, bool isPublicBuild)
         {
-            builder.Use(new SupportedFeatureFlag(isPublicBuild));
+            builder.Use(new SupportedFeatureFlagValidator(isPublicBuild));
             return builder;
         }
 
-        private class SupportedFeatureFlag : IValidator
+        private class SupportedFeatureFlagValidator : IValidator
         {
             private readonly bool isPublicBuild;
 
-            public SupportedFeatureFlag(bool isPublicBuild)
+            public SupportedFeatureFlagValidator(bool isPublicBuild)
             {
                 this.isPublicBuild = isPublicBuild;
             }

@@ -40,8 +40,8 @@ namespace AX.ST.Compiler.CLI.Logging
 
         private void LogPrimaryMessage(Diagnostic diagnostic)
         {
-            var severityColors = GetConsoleColors(diagnostic.Severity);
-            Console.ForegroundColor = severityColors;
+            var severityColor = GetConsoleColor(diagnostic.Severity);
+            Console.ForegroundColor = severityColor;
 
             var severity = GetSeverityString(diagnostic.Severity);
             Console.Write($"[{severity}]{LogLevelPadding}");
@@ -92,7 +92,7 @@ namespace AX.ST.Compiler.CLI.Logging
                 _ => throw new ArgumentOutOfRangeException(nameof(severity)),
             };
 
-        private static ConsoleColor GetConsoleColors(DiagnosticSeverity severity) =>
+        private static ConsoleColor GetConsoleColor(DiagnosticSeverity severity) =>
             severity switch
             {
                 DiagnosticSeverity.Hidden => ConsoleColor.Gray,
